@@ -93,7 +93,7 @@ namespace IjChkLimit
 
             try
             {
-                await _dispatcher.InvokeAsync(async () =>
+                await await _dispatcher.InvokeAsync(async () =>
                 {
                     try
                     {
