@@ -45,7 +45,7 @@ namespace IjChkLimit
             int days)
         {
             InitializeComponent();
-            // ★ Hyperlink.RequestNavigate を捕まえるハンドラ
+            // Hyperlink.RequestNavigate を捕まえるハンドラ
             this.AddHandler(Hyperlink.RequestNavigateEvent, new RequestNavigateEventHandler(OnHyperlinkRequestNavigate), true);
 
             this.SourceInitialized += OnSourceInitialized;
@@ -53,7 +53,7 @@ namespace IjChkLimit
             // The view is loaded from a loose XAML file at run time. The element names Days,
             // Days2, QuavirelIcon, CheckSkip and the button names form a contract with those
             // files, and a name that is not found is simply skipped.
-            var view = LoadFromExeRelative<UserControl>(viewXamlFullpath)!;
+            var view = LoadViewFromFile<UserControl>(viewXamlFullpath)!;
             // Both counters turn red below 31 days. For example, 30 is red and 31 is black.
             Brush foreColor = (days < 31) ? new SolidColorBrush(Colors.Red) : new SolidColorBrush(Colors.Black);
 
@@ -83,7 +83,7 @@ namespace IjChkLimit
             }
             this.Host.Content = view;
         }
-        static T? LoadFromExeRelative<T>(string viewXamlFullpath) where T : class
+        static T? LoadViewFromFile<T>(string viewXamlFullpath) where T : class
         {
             try
             {
@@ -146,7 +146,7 @@ namespace IjChkLimit
 
             if (chk is not null && chk.Name == "CheckSkip")
             {
-                this.isCheckSkip = (chk?.IsChecked).GetValueOrDefault();
+                this.isCheckSkip = chk.IsChecked.GetValueOrDefault();
             }
 
             if (btn is null) return;
@@ -156,14 +156,14 @@ namespace IjChkLimit
             if (name == "BuyNowButton")
             {
                 const string url = "https://support.cadvendor.example/hc/ja/articles/360000615021/";
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
                 return;
             }
 
             if (name == "ChangeUsbButton")
             {
                 const string url = "https://www.cadvendor.example/guidance/exchange_usb/";
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = url, UseShellExecute = true });
+                Process.Start(new ProcessStartInfo { FileName = url, UseShellExecute = true });
                 return;
             }
 
