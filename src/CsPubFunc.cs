@@ -179,7 +179,6 @@ namespace IjChkLimit
             }
         }
 
-        // FuncCheckLimit相当
         public void FuncCheckLimit(string str_kind, string str_days, int version, bool isCommand, string str_role)
         {
             try
